@@ -234,7 +234,7 @@ namespace PrimShowUninstallerShell
             return false;
         }
 
-        private static int RunSilentUninstall(string[] args)
+        internal static int RunSilentUninstall(string[] args)
         {
             string installDir = GetArg(args, "--install-dir");
             if (string.IsNullOrWhiteSpace(installDir))
@@ -338,7 +338,7 @@ namespace PrimShowUninstallerShell
             }
         }
 
-        private static void ScheduleTempCleanup(string tempRoot)
+        internal static void ScheduleTempCleanup(string tempRoot)
         {
             if (string.IsNullOrWhiteSpace(tempRoot) || !Directory.Exists(tempRoot))
             {
@@ -373,7 +373,7 @@ namespace PrimShowUninstallerShell
         /// Returns the value after the first matching flag, or "" when the flag is absent or is the
         /// last argument. Matching ignores case.
         /// </summary>
-        private static string GetArg(string[] args, string name)
+        internal static string GetArg(string[] args, string name)
         {
             for (int i = 0; args != null && i < args.Length; i++)
             {
