@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace PrimShowUninstallerShell
@@ -185,8 +186,10 @@ namespace PrimShowUninstallerShell
         private static string Quote(string value)
         {
             // Embedded quotes are backslash-escaped to match how the .NET argument parser splits
-            // the relaunch line. Null becomes an empty quoted argument.
-            return "\"" + String(value).Replace("\"", "\\\"") + "\"";
+            // the relaunch line, and the backslashes before a quote, or before the closing quote,
+            // are doubled so that they stay backslashes. Null becomes an empty quoted argument.
+            string escaped = Regex.Replace(String(value), "(\\\\*)\"", "$1$1\\\"");
+            return "\"" + Regex.Replace(escaped, "(\\\\+)\\z", "$1$1") + "\"";
         }
 
         /// <summary>
