@@ -188,14 +188,14 @@ namespace PrimShowUninstallerShell
             // Embedded quotes are backslash-escaped to match how the .NET argument parser splits
             // the relaunch line, and the backslashes before a quote, or before the closing quote,
             // are doubled so that they stay backslashes. Null becomes an empty quoted argument.
-            string escaped = Regex.Replace(String(value), "(\\\\*)\"", "$1$1\\\"");
+            string escaped = Regex.Replace(ToStringOrEmpty(value), "(\\\\*)\"", "$1$1\\\"");
             return "\"" + Regex.Replace(escaped, "(\\\\+)\\z", "$1$1") + "\"";
         }
 
         /// <summary>
         /// Null-safe ToString: returns "" for null.
         /// </summary>
-        private static string String(object value)
+        private static string ToStringOrEmpty(object value)
         {
             if (value == null)
             {
